@@ -1,0 +1,15 @@
+namespace AppPlugs
+{
+    class PubDef
+    {
+        public static string VERSION = "1.1.0.11";
+        public static string SoftChannel = "common";
+
+        public static string SoftName = "demo.app.pc";
+
+        public static string PATH = "AppPlugs";
+
+        public static readonly string BaseRealUrl = "https://store.example";
+        public static readonly string BaseDevUrl = "https://dev-store.example";
+    }
+}
