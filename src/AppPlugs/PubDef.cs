@@ -9,7 +9,7 @@ namespace AppPlugs
 
         public static string PATH = "AppPlugs";
 
-        public static readonly string BaseRealUrl = "https://store.example";
+        public static readonly string BaseRealUrl = System.Environment.GetEnvironmentVariable("APPPLUGS_BASE_URL") ?? "https://store.example";
         public static readonly string BaseDevUrl = "https://dev-store.example";
     }
 }
