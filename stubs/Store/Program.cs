@@ -106,12 +106,12 @@ namespace Store
                         break;
                     case "sts/appExposure":
                         Console.WriteLine("appExposure appId=" + req.appId);
-                        SendJson(context, new StoreRes<string> { code = 0, data = "ok" });
+                        SendJson(context, new StoreRes<string> { code = 0 });
                         break;
                     case "sts/appDownload":
                     case "sts/appInstall":
                         Console.WriteLine(path.Substring(path.LastIndexOf('/') + 1) + " appId=" + req.appId + " type=" + req.type);
-                        SendJson(context, new StoreRes<string> { code = 0, data = "ok" });
+                        SendJson(context, new StoreRes<string> { code = 0 });
                         break;
                     default:
                         context.Response.StatusCode = 404;

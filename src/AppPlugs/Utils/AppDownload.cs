@@ -42,6 +42,7 @@ namespace AppPlugs.Utils
             Console.WriteLine("CreateAndStartDownloadTask result===>" + result);
             new Thread(delegate ()
             {
+                NetWork.Apps.AppExposure(app.appId);
             })
             { Name = "AppExposure=>" + app.appName, IsBackground = true }.Start();
             return result;
@@ -409,6 +410,7 @@ namespace AppPlugs.Utils
                 if (app.appName.Equals(tag))
                 {
                     DownloadAppList.Remove(app);
+                    NetWork.Apps.ReportDownload(app.appId, false);
                     DealDownloadComplete(app, filePath);
                     break;
                 }
@@ -456,6 +458,7 @@ namespace AppPlugs.Utils
             bool result = CheckAppInstalled(app);
             if (result)
             {
+                NetWork.Apps.ReportInstalled(app.appId, false);
                 UpdateCallback(app.appName, 100, 4, 0, 0L);
             }
             return result;
