@@ -210,6 +210,8 @@ namespace AppPlug
             }
             else if (appInfo.errorCode == 2 || string.IsNullOrEmpty(appInfo.downloadUrl))
             {
+                appInfo.State = 6;
+                appInfo.errorCode = 2;
                 var dealData = new AppInfoForPipe()
                 {
                     appName = appInfo.appName,
@@ -278,6 +280,7 @@ namespace AppPlug
             new Thread(() =>
             {
                 AppNames = names;
+                CurDealAppIndex = -1;
                 Files.CreateAppDir();
 
                 TheAppList.Clear();
