@@ -35,6 +35,7 @@ namespace AppPlug.Tests
             File.WriteAllText(Path.Combine(Root, "catalog.json"), "[" +
                 "{\"appId\":1,\"appName\":\"DemoNote\",\"versionNo\":\"1.0.2\",\"file\":\"" + Path.Combine(Bin, "Installer.exe") + "\"}," +
                 "{\"appId\":2,\"appName\":\"DemoPaint\",\"versionNo\":\"2.3\",\"file\":\"" + Path.Combine(Bin, "Installer.exe") + "\"}," +
+                "{\"appId\":3,\"appName\":\"DemoSlow\",\"versionNo\":\"0.9\",\"rate\":2048,\"file\":\"" + Path.Combine(Bin, "Installer.exe") + "\"}," +
                 "{\"appId\":9,\"appName\":\"DemoMsi\",\"versionNo\":\"1\",\"file\":\"DemoSetup.msi\"}]");
             StartStore();
         }
@@ -63,6 +64,20 @@ namespace AppPlug.Tests
         {
             store.Kill();
             store.WaitForExit();
+        }
+
+        // KillWorks brings Work back to where it was before Start, once its errorCode 6 has dropped the callback.
+        public static void StopWork()
+        {
+            var calls = new Calls();
+            Assert.Equal(0, Work.Start("", "", calls.CallBack));
+            Assert.Equal(0, Work.KillWorks());
+            Assert.True(calls.WaitFor(c => c.ErrorCode == 6));
+            while (Work.TheAppCallBack != null)
+            {
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(200);
         }
 
         public void Dispose()
