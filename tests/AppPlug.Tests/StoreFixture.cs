@@ -98,7 +98,6 @@ namespace AppPlug.Tests
         public class Call
         {
             public string Name;
-            public int Process;
             public int State;
             public int ErrorCode;
         }
@@ -109,7 +108,7 @@ namespace AppPlug.Tests
         {
             lock (All)
             {
-                All.Add(new Call { Name = name, Process = process, State = state, ErrorCode = errorCode });
+                All.Add(new Call { Name = name, State = state, ErrorCode = errorCode });
                 Monitor.PulseAll(All);
             }
         }
