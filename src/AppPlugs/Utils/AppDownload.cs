@@ -22,18 +22,21 @@ namespace AppPlugs.Utils
 
         private void AddDownloadApp(AppInfo app)
         {
-            bool needAdd = true;
-            for (int i = 0; i < DownloadAppList.Count; i++)
+            lock (DownloadAppList)
             {
-                if (DownloadAppList[i].appName.Equals(app.appName))
+                bool needAdd = true;
+                for (int i = 0; i < DownloadAppList.Count; i++)
                 {
-                    needAdd = false;
-                    break;
+                    if (DownloadAppList[i].appName.Equals(app.appName))
+                    {
+                        needAdd = false;
+                        break;
+                    }
                 }
-            }
-            if (needAdd)
-            {
-                DownloadAppList.Add(app);
+                if (needAdd)
+                {
+                    DownloadAppList.Add(app);
+                }
             }
         }
         private bool StartDownloadTask(AppInfo app)
@@ -118,7 +121,12 @@ namespace AppPlugs.Utils
         {
             new Thread(delegate ()
             {
-                foreach (AppInfo appInfo in DownloadAppList)
+                List<AppInfo> appList;
+                lock (DownloadAppList)
+                {
+                    appList = new List<AppInfo>(DownloadAppList);
+                }
+                foreach (AppInfo appInfo in appList)
                 {
                     if (appInfo.appName.Equals(app.appName))
                     {
@@ -267,7 +275,10 @@ namespace AppPlugs.Utils
 
         public void ClearDownloadList()
         {
-            DownloadAppList.Clear();
+            lock (DownloadAppList)
+            {
+                DownloadAppList.Clear();
+            }
         }
         public List<AppInfo> GetDownloadAppAppList()
         {
@@ -402,17 +413,20 @@ namespace AppPlugs.Utils
                     break;
                 }
             }
-            for (int i = 0; i < DownloadAppList.Count; i++)
+            lock (DownloadAppList)
             {
-
-
-                AppInfo app = DownloadAppList[i];
-                if (app.appName.Equals(tag))
+                for (int i = 0; i < DownloadAppList.Count; i++)
                 {
-                    DownloadAppList.Remove(app);
-                    NetWork.Apps.ReportDownload(app.appId, false);
-                    DealDownloadComplete(app, filePath);
-                    break;
+
+
+                    AppInfo app = DownloadAppList[i];
+                    if (app.appName.Equals(tag))
+                    {
+                        DownloadAppList.Remove(app);
+                        NetWork.Apps.ReportDownload(app.appId, false);
+                        DealDownloadComplete(app, filePath);
+                        break;
+                    }
                 }
             }
         }
@@ -504,14 +518,17 @@ namespace AppPlugs.Utils
                     break;
                 }
             }
-            for (int i = 0; i < DownloadAppList.Count; i++)
+            lock (DownloadAppList)
             {
-                AppInfo app = DownloadAppList[i];
-                if (app.appName.Equals(tag))
+                for (int i = 0; i < DownloadAppList.Count; i++)
                 {
-                    app.State = 6;
-                    app.errorCode = AppPlug.PlugManager.GetInstance().NetError ? 1 : 3;
-                    break;
+                    AppInfo app = DownloadAppList[i];
+                    if (app.appName.Equals(tag))
+                    {
+                        app.State = 6;
+                        app.errorCode = AppPlug.PlugManager.GetInstance().NetError ? 1 : 3;
+                        break;
+                    }
                 }
             }
         }
@@ -529,53 +546,62 @@ namespace AppPlugs.Utils
         }
         private int UpdateDownloadData(string tag, long size, int precent, long peace)
         {
-            for (int i = 0; i < DownloadAppList.Count; i++)
+            lock (DownloadAppList)
             {
-                AppInfo app = DownloadAppList[i];
-                if (app.appName.Equals(tag))
+                for (int i = 0; i < DownloadAppList.Count; i++)
                 {
-                    if (size == -100L)
+                    AppInfo app = DownloadAppList[i];
+                    if (app.appName.Equals(tag))
                     {
-                        app.State = 6;
-                        app.PeaceStr = "0M/s";
-                    }
-                    else if (size == -99L)
-                    {
-                        app.State = 1;
-                        app.PeaceStr = "0M/s";
-                    }
-                    else
-                    {
-                        app.State = 1;
-                        if (precent >= 100)
+                        if (size == -100L)
                         {
-                            precent = 100;
+                            app.State = 6;
+                            app.PeaceStr = "0M/s";
                         }
-                        app.upPercent = precent;
-                        string peaceStr = string.Format("{0:F2}", peace / 1024.0);
-                        app.PeaceStr = peaceStr + "M/s";
+                        else if (size == -99L)
+                        {
+                            app.State = 1;
+                            app.PeaceStr = "0M/s";
+                        }
+                        else
+                        {
+                            app.State = 1;
+                            if (precent >= 100)
+                            {
+                                precent = 100;
+                            }
+                            app.upPercent = precent;
+                            string peaceStr = string.Format("{0:F2}", peace / 1024.0);
+                            app.PeaceStr = peaceStr + "M/s";
+                        }
+                        return app.upPercent;
                     }
-                    return app.upPercent;
                 }
+                return precent;
             }
-            return precent;
         }
         private void UpdateSaves(bool force)
         {
-            AppInsUtils.SaveTheDownloadApps(DownloadAppList);
+            lock (DownloadAppList)
+            {
+                AppInsUtils.SaveTheDownloadApps(DownloadAppList);
+            }
         }
         public void ResumeTheDownload(string name)
         {
             AppInfo toStart = null;
             int process = 0;
             bool result = false;
-            for (int i = 0; i < DownloadAppList.Count; i++)
+            lock (DownloadAppList)
             {
-                if (DownloadAppList[i].appName.Equals(name))
+                for (int i = 0; i < DownloadAppList.Count; i++)
                 {
-                    toStart = DownloadAppList[i];
-                    process = DownloadAppList[i].upPercent;
-                    break;
+                    if (DownloadAppList[i].appName.Equals(name))
+                    {
+                        toStart = DownloadAppList[i];
+                        process = DownloadAppList[i].upPercent;
+                        break;
+                    }
                 }
             }
             if (toStart != null)
