@@ -9,7 +9,6 @@ namespace AppPlugs.Utils
     {
 
         private List<AppInfo> DownloadAppList;
-        private DateTime CheckStartTime;
         private List<FileDownTask> FileDownTaskList = new List<FileDownTask>();
         private Dictionary<string, int> ProcessDic = new Dictionary<string, int>();
         private List<InsThread> InstallThreadList = new List<InsThread>();
@@ -334,15 +333,18 @@ namespace AppPlugs.Utils
         private void DealDownloadCompleteThread(AppInfo app, string filePath)
         {
             UpdateCallback(app.appName, 100, 3, 0, 0L);
-            CheckStartTime = DateTime.Now;
+            DateTime checkStartTime = DateTime.Now;
+            bool started = true;
             try
             {
                 Console.WriteLine("filePath===>" + filePath);
                 if (filePath.EndsWith("exe"))
                 {
                     Console.WriteLine("filePath===>/S");
-                    System.Diagnostics.Process process = System.Diagnostics.Process.Start(filePath, "/S");
-                    process.WaitForExit();
+                    using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(filePath, "/S"))
+                    {
+                        process.WaitForExit();
+                    }
                 }
                 else if (filePath.EndsWith("msi"))
                 {
@@ -350,11 +352,11 @@ namespace AppPlugs.Utils
                     //已知处理的msi程序Edge/谷歌浏览器
                     if (app.appName.Equals("谷歌浏览器"))
                     {
-                        System.Diagnostics.Process.Start(filePath, "/QN ARPINSTALLLOCATION=\"C:\\Program Files\\Google\\Chrome\"");
+                        System.Diagnostics.Process.Start(filePath, "/QN ARPINSTALLLOCATION=\"C:\\Program Files\\Google\\Chrome\"")?.Dispose();
                     }
                     else if (app.appName.Equals("Microsoft Edge"))
                     {
-                        System.Diagnostics.Process.Start(filePath, "/QN ARPINSTALLLOCATION=\"C:\\Program Files (x86)\\Microsoft\\Edge\\Application\"");
+                        System.Diagnostics.Process.Start(filePath, "/QN ARPINSTALLLOCATION=\"C:\\Program Files (x86)\\Microsoft\\Edge\\Application\"")?.Dispose();
 
                     }
 
@@ -367,10 +369,10 @@ namespace AppPlugs.Utils
             {
                 Console.WriteLine(e.ToString());
                 UpdateCallback(app.appName, 100, 6, 4, 0L);
-
+                started = false;
             }
             Console.WriteLine("进入静默等待流程");
-            while (true)
+            while (started)
             {
                 try
                 {
@@ -383,7 +385,7 @@ namespace AppPlugs.Utils
                 Console.WriteLine("进入静默等待流程===》检测");
                 if (!CheckAppReal(app, filePath))
                 {
-                    if (CheckStartTime.AddMinutes(2) < DateTime.Now)
+                    if (checkStartTime.AddMinutes(2) < DateTime.Now)
                     {
 
                         Console.WriteLine("进入静默等待流程===》超时");
