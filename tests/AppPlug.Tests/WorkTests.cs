@@ -1,6 +1,7 @@
 using AppPlugs.Utils;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace AppPlug.Tests
@@ -44,7 +45,7 @@ namespace AppPlug.Tests
         }
 
         [Fact]
-        public void StartDownloadApp_InstallsTheStoreAppsAndFailsTheUnknown()
+        public async Task StartDownloadApp_InstallsTheStoreAppsAndFailsTheUnknown()
         {
             var calls = Start();
             Assert.Equal(2, Work.StartDownloadApp(""));
@@ -62,6 +63,8 @@ namespace AppPlug.Tests
                 Assert.Contains("appDownload appId=1 type=1", store.Log);
                 Assert.Contains("appInstall appId=1 type=1", store.Log);
             }
+            // A list answered with code 0 and no data is an empty list, not a failure.
+            Assert.Empty(await NetWorks.CreateTheNetArrTask<AppPlugs.AppInfo>("sts/appExposure", "{\"appId\":1}"));
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace AppPlugs.Utils
                     AppPlug.PlugManager.GetInstance().SetNetError(false, true);
                     if (responses.code == 0 && responses.data == null)
                     {
-                        responses = (MessageArrrRes<T>)StringUtils.JsonToObject("{\"code\":0,\"data\":\"ok\"}", new MessageArrrRes<T>());
+                        responses.data = new List<T>();
                     }
                 }
             }
@@ -130,7 +130,7 @@ namespace AppPlugs.Utils
                     AppPlug.PlugManager.GetInstance().SetNetError(false, true);
                     if (responses.code == 0 && responses.data == null)
                     {
-                        responses = (MessageRes<T>)StringUtils.JsonToObject("{\"code\":0,\"data\":\"ok\"}", new MessageRes<T>());
+                        responses = (MessageRes<T>)StringUtils.JsonToObject("{\"code\":0,\"data\":\"ok\"}", new MessageRes<T>()) ?? responses;
                     }
                 }
             }
