@@ -88,7 +88,7 @@ namespace AppPlug
                             Peace = 0
                         });
                     }
-                    else
+                    else if (CurDealAppIndex < TheAppList.Count)
                     {
                         for (int i = CurDealAppIndex; i < TheAppList.Count; i++)
                         {
@@ -283,7 +283,7 @@ namespace AppPlug
                 CurDealAppIndex = -1;
                 Files.CreateAppDir();
 
-                TheAppList.Clear();
+                var appList = new List<AppInfo>();
                 TotalSize = 0;
 
                 foreach (var item in new List<string>(names))
@@ -294,8 +294,9 @@ namespace AppPlug
                         State = 6,
                         errorCode = 2
                     };
-                    TheAppList.Add(app);
+                    appList.Add(app);
                 }
+                TheAppList = appList;
                 // 询价
                 var beans = AppPlugs.NetWork.Apps.SearchAppBy(names);
                 if (NetError)
