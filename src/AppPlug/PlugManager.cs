@@ -376,6 +376,7 @@ namespace AppPlug
             new Thread(() =>
             {
                 AppNames = null;
+                CurDealAppIndex = TheAppList.Count; //不再开始后续应用
                 AppManager.AbortAllDownloadThread();
                 AppManager.AbortAllInstallThread();
                 Console.WriteLine("等待下载线程结束=");

@@ -89,7 +89,7 @@ namespace AppPlug.Tests
         }
 
         [Fact]
-        public void AbortAndDelAll_DuringADownload_Reports5AndDeletesTheFiles()
+        public void AbortAndDelAll_Reports5_DeletesTheFiles_AndStartsNoOtherApp()
         {
             var calls = Start();
             StartSlowDownload(calls);
@@ -101,6 +101,15 @@ namespace AppPlug.Tests
 
             Assert.Equal(0, Work.StartDownloadApp("DemoSlow"));
             Assert.True(calls.WaitFor(c => c.Name == "DemoSlow" && c.State == 4));
+
+            // Aborted while the first app installs: the next app is not started.
+            calls = Start();
+            Assert.Equal(0, Work.StartDownloadApp("DemoNote,DemoPaint"));
+            Assert.True(calls.WaitFor(c => c.Name == "DemoNote" && c.State == 3));
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(0, Work.AbortAndDelAll());
+            Assert.True(calls.WaitFor(c => c.ErrorCode == 5));
+            Assert.False(calls.WaitFor(c => c.Name == "DemoPaint", 5));
         }
 
         [Fact]
