@@ -68,6 +68,16 @@ namespace AppPlug.Tests
         }
 
         [Fact]
+        public void StartDownloadApp_ResumesADownloadLeftByAHostThatStopped()
+        {
+            StoreFixture.StopWork();
+            Files.SaveSettings("[{\"appId\":1,\"appName\":\"DemoNote\",\"versionNo\":\"1.0.2\",\"State\":1,\"downloadUrl\":\"" + store.Url + "/as-service/download/1\"}]");
+            var calls = Start();
+            Assert.Equal(0, Work.StartDownloadApp("DemoNote"));
+            Assert.True(calls.WaitFor(c => c.Name == "DemoNote" && c.State == 4));
+        }
+
+        [Fact]
         public void ResumeDownloadApp_AfterTheStoreFailed_InstallsTheApps()
         {
             var calls = Start();

@@ -38,8 +38,16 @@ namespace AppPlugs.Utils
         public static List<AppInfo> GetTheDownloadAppsFromCache()
         {
             string json = Files.GetSettings();
-            var apps = json == null ? null : (List<AppInfo>)StringUtils.JsonToObject(json, new List<AppInfo>());
-            return apps ?? new List<AppInfo>();
+            var apps = (json == null ? null : (List<AppInfo>)StringUtils.JsonToObject(json, new List<AppInfo>())) ?? new List<AppInfo>();
+            foreach (var app in apps)
+            {
+                //上次进程中的下载已随进程结束，按暂停处理
+                if (app.State == 1)
+                {
+                    app.State = 2;
+                }
+            }
+            return apps;
         }
 
         public static void SaveTheDownloadApps(List<AppInfo> apps)
