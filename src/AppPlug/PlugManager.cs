@@ -322,7 +322,7 @@ namespace AppPlug
                 else
                 {
                     Console.WriteLine("获取到应用信息====》");
-                    List<AppInfo> theAppLisst = new List<AppInfo>();
+                    List<AppInfo> searchedAppList = new List<AppInfo>();
                     foreach (var item in TheAppList)
                     {
                         var nohas = true;
@@ -333,17 +333,17 @@ namespace AppPlug
                                 nohas = false;
                                 item1.State = 0;
                                 item1.errorCode = 0;
-                                theAppLisst.Add(item1);
+                                searchedAppList.Add(item1);
                                 TotalSize += item1.size;
                                 break;
                             }
                         }
                         if (nohas)
                         {
-                            theAppLisst.Add(item);
+                            searchedAppList.Add(item);
                         }
                     }
-                    TheAppList = theAppLisst;
+                    TheAppList = searchedAppList;
                 }
                 StartDownLoadThread();
             })

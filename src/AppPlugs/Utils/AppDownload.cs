@@ -12,10 +12,10 @@ namespace AppPlugs.Utils
         private List<FileDownTask> FileDownTaskList = new List<FileDownTask>();
         private Dictionary<string, int> ProcessDic = new Dictionary<string, int>();
         private List<InsThread> InstallThreadList = new List<InsThread>();
-        private CallBack DownlaodCallBack;
+        private CallBack DownloadCallBack;
         public AppDownload(CallBack callBack)
         {
-            DownlaodCallBack = callBack;
+            DownloadCallBack = callBack;
             DownloadAppList = AppInsUtils.GetTheDownloadAppsFromCache();
         }
 
@@ -279,7 +279,7 @@ namespace AppPlugs.Utils
                 DownloadAppList.Clear();
             }
         }
-        public List<AppInfo> GetDownloadAppAppList()
+        public List<AppInfo> GetDownloadAppList()
         {
             return DownloadAppList;
         }
@@ -534,19 +534,19 @@ namespace AppPlugs.Utils
                 }
             }
         }
-        public void DownloadProgress(string tag, long size, int precent, long peace)
+        public void DownloadProgress(string tag, long size, int percent, long peace)
         {
-            if (size == -100L && precent == -100)
+            if (size == -100L && percent == -100)
             {
                 DealDownloadError(tag);
             }
-            int arg4 = UpdateDownloadData(tag, size, precent, peace == -100L ? 0L : peace);
+            int arg4 = UpdateDownloadData(tag, size, percent, peace == -100L ? 0L : peace);
             UpdateCallback(tag, arg4, size != -100L ? 1 : 6, size != -100L ? 0 : 3, peace);
             UpdateSaves(arg4 == 100 || size == -100L);
             return;
 
         }
-        private int UpdateDownloadData(string tag, long size, int precent, long peace)
+        private int UpdateDownloadData(string tag, long size, int percent, long peace)
         {
             lock (DownloadAppList)
             {
@@ -568,18 +568,18 @@ namespace AppPlugs.Utils
                         else
                         {
                             app.State = 1;
-                            if (precent >= 100)
+                            if (percent >= 100)
                             {
-                                precent = 100;
+                                percent = 100;
                             }
-                            app.upPercent = precent;
+                            app.upPercent = percent;
                             string peaceStr = string.Format("{0:F2}", peace / 1024.0);
                             app.PeaceStr = peaceStr + "M/s";
                         }
                         return app.upPercent;
                     }
                 }
-                return precent;
+                return percent;
             }
         }
         private void UpdateSaves(bool force)
@@ -648,7 +648,7 @@ namespace AppPlugs.Utils
             UpdateSaves(true);
             return isFind;
         }
-        public void PasueAllDownLoad()
+        public void PauseAllDownLoad()
         {
             for (int i = 0; i < FileDownTaskList.Count; i++)
             {
@@ -657,7 +657,7 @@ namespace AppPlugs.Utils
         }
         private void UpdateCallback(string tag, int process, int state, int errCode, long peace)
         {
-            DownlaodCallBack(tag, process, state, errCode, peace);
+            DownloadCallBack(tag, process, state, errCode, peace);
         }
         public delegate void CallBack(string tag, int process, int state, int errCode, long peace);
 

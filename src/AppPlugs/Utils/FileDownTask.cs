@@ -12,7 +12,7 @@ namespace AppPlugs.Utils
         public static int TASKCOUNT = 0;
 
         public delegate void DownloadComplete(string tag, string path);
-        public delegate void DownloadProgress(string tag, long size, int precent, long peace);
+        public delegate void DownloadProgress(string tag, long size, int percent, long peace);
 
         public string tag;
         public string fileTmpPath;

@@ -20,10 +20,10 @@ namespace AppPlugs.Utils
         private static readonly string BaseAppUrl = BaseUrl + "/as-service/as1.0/app/";
         public static string NormalReqStr;
 
-        public static async Task<List<T>> CreateTheNetArrTask<T>(string url, string paramss)
+        public static async Task<List<T>> CreateTheNetArrTask<T>(string url, string paramJson)
         {
 
-            MessageArrrRes<T> responses = await GetDataArrFrom<T>(url, paramss);
+            MessageArrRes<T> responses = await GetDataArrFrom<T>(url, paramJson);
             if (responses == null || responses.code != 0)
             {
                 return default(List<T>);
@@ -35,16 +35,16 @@ namespace AppPlugs.Utils
 
             }
         }
-        public static async Task<MessageArrrRes<T>> GetDataArrFrom<T>(string url, string paramss)
+        public static async Task<MessageArrRes<T>> GetDataArrFrom<T>(string url, string paramJson)
         {
-            StringContent formContent = new StringContent(paramss);
+            StringContent formContent = new StringContent(paramJson);
             SetTheHeader(formContent, null);
-            MessageArrrRes<T> responses = null;
+            MessageArrRes<T> responses = null;
             try
             {
                 HttpResponseMessage message = await HttpClientWork.PostAsync(BaseAppUrl + url, formContent);
                 string msgData = await message.Content.ReadAsStringAsync();
-                responses = (MessageArrrRes<T>)StringUtils.JsonToObject(msgData, new MessageArrrRes<T>());
+                responses = (MessageArrRes<T>)StringUtils.JsonToObject(msgData, new MessageArrRes<T>());
             }
             catch (Exception e)
             {
@@ -52,13 +52,13 @@ namespace AppPlugs.Utils
             }
             if (url.Contains("sts/appDownload"))
             {
-                responses = (MessageArrrRes<T>)StringUtils.JsonToObject("{\"code\":0,\"data\":\"ok\"}", new MessageArrrRes<T>());
+                responses = (MessageArrRes<T>)StringUtils.JsonToObject("{\"code\":0,\"data\":\"ok\"}", new MessageArrRes<T>());
             }
             else
             {
                 if (responses == null)
                 {
-                    responses = new MessageArrrRes<T>
+                    responses = new MessageArrRes<T>
                     {
                         code = -100,
                         msg = "网络或服务器异常"
@@ -76,10 +76,10 @@ namespace AppPlugs.Utils
             }
             return responses;
         }
-        public static async Task<T> CreateTheNetTask<T>(string url, string paramss)
+        public static async Task<T> CreateTheNetTask<T>(string url, string paramJson)
         {
 
-            MessageRes<T> responses = await GetDataFrom<T>(url, paramss);
+            MessageRes<T> responses = await GetDataFrom<T>(url, paramJson);
             if (responses == null)
             {
                 return default(T);
@@ -95,12 +95,12 @@ namespace AppPlugs.Utils
 
             }
         }
-        public static async Task<MessageRes<T>> GetDataFrom<T>(string url, string paramss)
+        public static async Task<MessageRes<T>> GetDataFrom<T>(string url, string paramJson)
         {
             MessageRes<T> responses = null;
             try
             {
-                StringContent formContent = new StringContent(paramss);
+                StringContent formContent = new StringContent(paramJson);
                 SetTheHeader(formContent, null);
                 HttpResponseMessage message = await HttpClientWork.PostAsync(BaseAppUrl + url, formContent);
                 string msgData = await message.Content.ReadAsStringAsync();
@@ -179,7 +179,7 @@ namespace AppPlugs.Utils
     }
     [DataContract]
 
-    public class MessageArrrRes<T>
+    public class MessageArrRes<T>
     {
         [DataMember(Name = "code")]
         public int code;
