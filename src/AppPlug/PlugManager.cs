@@ -38,7 +38,7 @@ namespace AppPlug
             var data = new List<AppInfoForPipe>();
             foreach (var item in TheAppList)
             {
-                var dialog = new AppInfoForPipe()
+                var pipeData = new AppInfoForPipe()
                 {
                     appName = item.appName,
                     State = item.State,
@@ -46,7 +46,7 @@ namespace AppPlug
                     errorCode = item.errorCode,
                     Size = item.size
                 };
-                data.Add(dialog);
+                data.Add(pipeData);
             }
             return data;
         }
@@ -65,7 +65,7 @@ namespace AppPlug
         public void Start()
         {
             NetError = false;
-            AppManager = new AppDownload(SefDownloadCallBack);
+            AppManager = new AppDownload(AppDownloadCallBack);
         }
 
         public void SetNetError(bool flag, bool broad)
@@ -112,7 +112,7 @@ namespace AppPlug
             }
         }
 
-        public void SefDownloadCallBack(string tag, int process, int state, int errCode, long peace)
+        public void AppDownloadCallBack(string tag, int process, int state, int errCode, long peace)
         {
             if (NetError) // 直接跳出
             {
@@ -325,20 +325,20 @@ namespace AppPlug
                     List<AppInfo> searchedAppList = new List<AppInfo>();
                     foreach (var item in TheAppList)
                     {
-                        var nohas = true;
-                        foreach (var item1 in beans)
+                        var notFound = true;
+                        foreach (var bean in beans)
                         {
-                            if (item.appName.Equals(item1.appName) && !string.IsNullOrEmpty(item1.downloadUrl))
+                            if (item.appName.Equals(bean.appName) && !string.IsNullOrEmpty(bean.downloadUrl))
                             {
-                                nohas = false;
-                                item1.State = 0;
-                                item1.errorCode = 0;
-                                searchedAppList.Add(item1);
-                                TotalSize += item1.size;
+                                notFound = false;
+                                bean.State = 0;
+                                bean.errorCode = 0;
+                                searchedAppList.Add(bean);
+                                TotalSize += bean.size;
                                 break;
                             }
                         }
-                        if (nohas)
+                        if (notFound)
                         {
                             searchedAppList.Add(item);
                         }

@@ -213,12 +213,12 @@ namespace AppPlugs.Utils
 
                 return;
             }
-            foreach (AppInfo taskThread in DownloadAppList)
+            foreach (AppInfo appInfo in DownloadAppList)
             {
-                if (taskThread.appName.Equals(name))
+                if (appInfo.appName.Equals(name))
                 {
-                    filePath = taskThread.DownLoadPath;
-                    DownloadAppList.Remove(taskThread);
+                    filePath = appInfo.DownLoadPath;
+                    DownloadAppList.Remove(appInfo);
                     break;
                 }
             }
@@ -540,9 +540,9 @@ namespace AppPlugs.Utils
             {
                 DealDownloadError(tag);
             }
-            int arg4 = UpdateDownloadData(tag, size, percent, peace == -100L ? 0L : peace);
-            UpdateCallback(tag, arg4, size != -100L ? 1 : 6, size != -100L ? 0 : 3, peace);
-            UpdateSaves(arg4 == 100 || size == -100L);
+            int process = UpdateDownloadData(tag, size, percent, peace == -100L ? 0L : peace);
+            UpdateCallback(tag, process, size != -100L ? 1 : 6, size != -100L ? 0 : 3, peace);
+            UpdateSaves(process == 100 || size == -100L);
             return;
 
         }
