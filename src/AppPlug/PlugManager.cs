@@ -286,7 +286,7 @@ namespace AppPlug
                 var appList = new List<AppInfo>();
                 TotalSize = 0;
 
-                foreach (var item in new List<string>(names))
+                foreach (var item in names)
                 {
                     var app = new AppInfo
                     {

@@ -82,7 +82,7 @@ namespace AppPlugs.Utils
             Console.WriteLine("CreateAndStartDownloadTask 2 path==>" + path);
             if (!File.Exists(path) && needCreateTask)
             {
-                FileDownTask fileDownTask = new FileDownTask(app.appName, new FileDownTask.DownloadComplete(DownloadComplete), new FileDownTask.DownloadProgress(DownloadProgress));
+                FileDownTask fileDownTask = new FileDownTask(app.appName, DownloadComplete, DownloadProgress);
                 fileDownTask.DownloadFile(app.downloadUrl, path, false);
                 FileDownTaskList.Add(fileDownTask);
             }
@@ -269,7 +269,6 @@ namespace AppPlugs.Utils
                     break;
                 }
             }
-            return;
         }
 
         public void ClearDownloadList()
@@ -435,7 +434,7 @@ namespace AppPlugs.Utils
         private bool CheckAppInstalled(AppInfo app)
         {
 
-            return CheckAppPath(app.appName) != null ? true : false;
+            return CheckAppPath(app.appName) != null;
 
         }
 
@@ -543,8 +542,6 @@ namespace AppPlugs.Utils
             int process = UpdateDownloadData(tag, size, percent, peace == -100L ? 0L : peace);
             UpdateCallback(tag, process, size != -100L ? 1 : 6, size != -100L ? 0 : 3, peace);
             UpdateSaves(process == 100 || size == -100L);
-            return;
-
         }
         private int UpdateDownloadData(string tag, long size, int percent, long peace)
         {

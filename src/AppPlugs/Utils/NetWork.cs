@@ -140,7 +140,7 @@ namespace AppPlugs.Utils
         public static void SetTheHeader(StringContent formContent, WebClient client)
         {
             DateTime JAN_1_1970 = new DateTime(1970, 1, 1, 8, 0, 0, 0);
-            string time = ((DateTime.Now.Ticks - JAN_1_1970.Ticks) / 10000).ToString() + "" ?? "";
+            string time = ((DateTime.Now.Ticks - JAN_1_1970.Ticks) / TimeSpan.TicksPerMillisecond).ToString();
             string uuid = "YOUR_SIGN_UUID";
             string info = "{\"cdd\":\"NONE\",\"sid\":\"" + 1 + "\",\"ct\":\"9\"}";
             string key = "YOUR_ACCESS_ID";
