@@ -414,21 +414,25 @@ namespace AppPlugs.Utils
                     break;
                 }
             }
+            AppInfo app = null;
             lock (DownloadAppList)
             {
                 for (int i = 0; i < DownloadAppList.Count; i++)
                 {
 
 
-                    AppInfo app = DownloadAppList[i];
-                    if (app.appName.Equals(tag))
+                    if (DownloadAppList[i].appName.Equals(tag))
                     {
+                        app = DownloadAppList[i];
                         DownloadAppList.Remove(app);
-                        NetWork.Apps.ReportDownload(app.appId, false);
-                        DealDownloadComplete(app, filePath);
                         break;
                     }
                 }
+            }
+            if (app != null)
+            {
+                NetWork.Apps.ReportDownload(app.appId, false);
+                DealDownloadComplete(app, filePath);
             }
         }
         private bool CheckAppInstalled(AppInfo app)
